@@ -268,11 +268,11 @@ namespace Impostor
                     if (RdmProgrammer.OpenSerialPort(device.ConnectedSerialPort, 100))
                     {
                         RdmProgrammer.MuteResponse muteResponse = RdmProgrammer.MuteDevice();
-                        if (muteResponse == RdmProgrammer.MuteResponse.DEVICE_IN_PROGRAM_MODE)
+                        if (muteResponse == RdmProgrammer.MuteResponse.Error)
                         {
                             return false;
                         }
-                        else if (muteResponse == RdmProgrammer.MuteResponse.ACK)
+                        else if (muteResponse == RdmProgrammer.MuteResponse.Muted)
                         {
                             if (!RdmProgrammer.EnterBootloaderMode())
                             {

@@ -27,6 +27,8 @@ namespace Impostor
         {
             InitializeComponent();
             PopulateDictionary();
+            // The scan and the transmitter listener Invoke on this form, which needs its handle.
+            IntPtr handle = this.Handle;
             Transport.Instance.Parent = this;
             Transport.Instance.Initialize();
 
@@ -391,8 +393,8 @@ namespace Impostor
                             if (RdmProgrammer.PerformDiscovery())
                             {
                                 RdmProgrammer.MuteResponse muteResponse = RdmProgrammer.MuteDevice();
-                                if (muteResponse == RdmProgrammer.MuteResponse.ACK ||
-                                    muteResponse == RdmProgrammer.MuteResponse.DEVICE_IS_IN_BOOTLOADER)
+                                if (muteResponse == RdmProgrammer.MuteResponse.Muted ||
+                                    muteResponse == RdmProgrammer.MuteResponse.MutedAsBootloader)
                                 {
                                     UInt16 productId = 0;
                                     String firmwareString = "N/A";
@@ -421,7 +423,7 @@ namespace Impostor
                                         {
                                             productId = 0x1235;
 
-                                            if (muteResponse == RdmProgrammer.MuteResponse.ACK)
+                                            if (muteResponse == RdmProgrammer.MuteResponse.Muted)
                                             {
                                                 firmwareString = String.Format("{0}.{1}.{2}",
                                                     resp.ParameterData[7], resp.ParameterData[8], resp.ParameterData[9]);

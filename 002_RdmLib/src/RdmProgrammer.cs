@@ -155,7 +155,7 @@ namespace RdmLib
             System.Threading.Thread.Sleep(100);
 			
 			bytes = new byte[serialPort.BytesToRead];
-			int readCount = serialPort.Read(bytes, 0, serialPort.BytesToRead);
+			int readCount = bytes.Length == 0 ? 0 : serialPort.Read(bytes, 0, bytes.Length);
 			// A discovery reply is 0 to 7 preamble bytes of 0xFE, one 0xAA separator, then 16
 			// encoded bytes. The separator must therefore lie in the first 8 bytes.
 			if (readCount >= 15 && readCount <= 24)
@@ -232,7 +232,7 @@ namespace RdmLib
 			System.Threading.Thread.Sleep(100);
 			
 			bytes = new byte[serialPort.BytesToRead];
-			int readCount = serialPort.Read(bytes, 0, serialPort.BytesToRead);
+			int readCount = bytes.Length == 0 ? 0 : serialPort.Read(bytes, 0, bytes.Length);
             RdmResponse response = new RdmResponse(bytes);
 			if (response.IsValid && response.ResponseType == E120.RESPONSE_TYPE_ACK
                 && response.ParameterDataLength == 2)
@@ -304,7 +304,7 @@ namespace RdmLib
 			System.Threading.Thread.Sleep(100);
 			
 			bytes = new byte[serialPort.BytesToRead];
-			int readCount = serialPort.Read(bytes, 0, serialPort.BytesToRead);
+			int readCount = bytes.Length == 0 ? 0 : serialPort.Read(bytes, 0, bytes.Length);
             RdmResponse response = new RdmResponse(bytes);
             if(response.IsValid && response.ResponseType == E120.RESPONSE_TYPE_ACK)
             {
@@ -409,7 +409,7 @@ namespace RdmLib
 			System.Threading.Thread.Sleep(100);
 			
 			responseBytes = new byte[serialPort.BytesToRead];
-			int readCount = serialPort.Read(responseBytes, 0, serialPort.BytesToRead);
+			int readCount = responseBytes.Length == 0 ? 0 : serialPort.Read(responseBytes, 0, responseBytes.Length);
             RdmResponse response = new RdmResponse(responseBytes);
             if (response.IsValid) {
                 if (response.ResponseType == E120.RESPONSE_TYPE_ACK) {
@@ -455,7 +455,7 @@ namespace RdmLib
                 System.Threading.Thread.Sleep(500);
 
                 bytes = new byte[serialPort.BytesToRead];
-			    int readCount = serialPort.Read(bytes, 0, serialPort.BytesToRead);
+			    int readCount = bytes.Length == 0 ? 0 : serialPort.Read(bytes, 0, bytes.Length);
 			    RdmResponse response = new RdmResponse(bytes);
                 if(response.IsValid) {
                     retVal = response.ResponseType;
@@ -491,7 +491,7 @@ namespace RdmLib
 			System.Threading.Thread.Sleep(100);
 			
 			bytes = new byte[serialPort.BytesToRead];
-			int readCount = serialPort.Read(bytes, 0, serialPort.BytesToRead);
+			int readCount = bytes.Length == 0 ? 0 : serialPort.Read(bytes, 0, bytes.Length);
 			RdmResponse response = new RdmResponse(bytes);
 			if (response.IsValid) {
 				if (response.ResponseType == E120.RESPONSE_TYPE_ACK) {
@@ -541,7 +541,7 @@ namespace RdmLib
 			System.Threading.Thread.Sleep(100);
 			
 			bytes = new byte[serialPort.BytesToRead];
-			int readCount = serialPort.Read(bytes, 0, serialPort.BytesToRead);
+			int readCount = bytes.Length == 0 ? 0 : serialPort.Read(bytes, 0, bytes.Length);
             RdmResponse response = new RdmResponse(bytes);
             if(response.IsValid) {
                 if (response.ResponseType == E120.RESPONSE_TYPE_ACK) {
