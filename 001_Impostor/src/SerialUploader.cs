@@ -102,6 +102,8 @@ namespace Impostor
 
                                     parent.Invoke(new UpdateStatusLabelDelegate(parent.UpdateStatusLabel),
                                         new Object[] { "Searching for devices..." });
+                                    parent.Invoke(new UpdateStatusDelegate(parent.UpdateStatus), new Object[] { -1, -1 });
+                                    parent.Invoke(new StartScanningDelegate(parent.StartScanning));
 
                                     return;
                                 }
@@ -124,6 +126,10 @@ namespace Impostor
                     // Update status bar
                     parent.Invoke(new UpdateStatusDelegate(parent.UpdateStatus), new Object[] { -1, -1 });
                     parent.Invoke(new UpdateStatusLabelDelegate(parent.UpdateStatusLabel), new Object[] { "Update complete." });
+                    parent.Invoke(new StartScanningDelegate(parent.StartScanning));
+                }
+                else
+                {
                     parent.Invoke(new StartScanningDelegate(parent.StartScanning));
                 }
             }
@@ -190,7 +196,10 @@ namespace Impostor
                 {
                     if (RdmProgrammer.OpenSerialPort(device.ConnectedSerialPort, 100))
                     {
-                        PACKET_LENGTH = 128;
+                        // The scan left RdmProgrammer addressing the last port it searched.
+                        RdmProgrammer.UnMuteAll();
+                        RdmProgrammer.PerformDiscovery();
+                        int PACKET_LENGTH = 128;
 
                         if (!hasFormattedFS)
                         {
@@ -267,6 +276,8 @@ namespace Impostor
                 {
                     if (RdmProgrammer.OpenSerialPort(device.ConnectedSerialPort, 100))
                     {
+                        RdmProgrammer.UnMuteAll();
+                        RdmProgrammer.PerformDiscovery();
                         RdmProgrammer.MuteResponse muteResponse = RdmProgrammer.MuteDevice();
                         if (muteResponse == RdmProgrammer.MuteResponse.Error)
                         {

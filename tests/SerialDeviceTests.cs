@@ -1,0 +1,114 @@
+using System;
+using System.Diagnostics;
+using System.Windows.Forms;
+using Xunit;
+
+namespace Impostor.Tests
+{
+    /// <summary>
+    /// The four serial device stand-ins, one port each, for the whole collection.
+    /// </summary>
+    public class SerialDevices : IDisposable
+    {
+        private readonly Process[] devices;
+
+        public SerialDevices()
+        {
+            devices = new[]
+            {
+                StandIns.Start("serial-device.py", "classic /dev/ttyUSB0 --version 1.2.3 --serial NOVARX0001"),
+                StandIns.Start("serial-device.py", "chip /dev/ttyUSB1 --version 1.0.0.1 --serial CHIP0001"),
+                StandIns.Start("serial-device.py", "dali /dev/ttyUSB2 --version 1.1.1 --uid 2"),
+                StandIns.Start("serial-device.py", "proxy /dev/ttyUSB3 --version 3.0.1 --uid 3"),
+            };
+        }
+
+        public void Dispose()
+        {
+            foreach (Process device in devices)
+            {
+                StandIns.Stop(device);
+            }
+        }
+    }
+
+    [Collection("program")]
+    public class SerialDeviceTests : IClassFixture<SerialDevices>
+    {
+        private readonly ProgramFixture program;
+
+        public SerialDeviceTests(ProgramFixture program, SerialDevices devices)
+        {
+            this.program = program;
+        }
+
+        [Fact]
+        public void ADeviceAppearsAndAStoppedOneLeavesTheList()
+        {
+            Process device = StandIns.Start("serial-device.py", "classic /dev/ttyUSB4 --product 0x10000101 --version 4.5.6 --serial NOVATX0001");
+            try
+            {
+                User.Device(program, "Nova TX (4.5.6)");
+            }
+            finally
+            {
+                StandIns.Stop(device);
+            }
+            User.WaitUntilGone(program, "Nova TX (4.5.6)");
+        }
+
+        [Fact]
+        public void ClassicProductIsUpdatedFromCrmx()
+        {
+            string file = StandIns.Firmware("novarx.crmx", "crmx --product 0x10000102 --version 2.3.4");
+            User.ChooseFirmware(program, "Nova RX (", file);
+            User.WaitForStatus(program, "Update complete.", 120);
+            User.Device(program, "Nova RX (2.3.4)");
+        }
+
+        [Fact]
+        public void CrmxChipIsUpdatedFromCci()
+        {
+            string file = StandIns.Firmware("chip.cci", "cci --version 1.0.2.7");
+            User.ChooseFirmware(program, "CRMXchip DMX (", file);
+            User.WaitForStatus(program, "Update complete.", 120);
+            User.Device(program, "CRMXchip DMX (1.0.2.7)");
+        }
+
+        [Fact]
+        public void DaliInterfaceIsUpdatedThroughItsBootloader()
+        {
+            string file = StandIns.Firmware("dali.crmx", "crmx --product 0x1235 --version 1.2.0");
+            User.ChooseFirmware(program, "DALI Interface (", file);
+            User.WaitForStatus(program, "Update complete.", 120);
+            User.Device(program, "DALI Interface (1.2.0)");
+        }
+
+        [Fact]
+        public void OemProxyIsUpdatedThroughItsFileSystem()
+        {
+            string file = StandIns.Firmware("proxy.crmx", "crmx --product 0x1337 --version 3.1.0 --packets 6");
+            User.ChooseFirmware(program, "OEM Proxy (", file);
+            User.WaitForStatus(program, "Update complete.", 120);
+            User.Device(program, "OEM Proxy (3.1.0)");
+        }
+
+        [Fact]
+        public void FirmwareForAnotherProductIsRefused()
+        {
+            string file = StandIns.Firmware("novatx.crmx", "crmx --product 0x10000101 --version 9.9.9");
+            User.ChooseFirmware(program, "DALI Interface (", file);
+            User.Answer(program, "Wrong firmware for selected product.", DialogResult.OK);
+            User.WaitForStatus(program, "Searching for devices...", 30);
+        }
+
+        [Fact]
+        public void CrmxFileForACrmxChipIsRefused()
+        {
+            string file = StandIns.Firmware("chip.crmx", "crmx --product 0x325421F1 --version 9.9.9");
+            User.ChooseFirmware(program, "CRMXchip DMX (", file);
+            User.Answer(program, "Invalid firmware file.", DialogResult.OK);
+            User.WaitForStatus(program, "Update failed.", 30);
+        }
+    }
+}
