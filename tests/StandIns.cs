@@ -84,16 +84,24 @@ namespace Impostor.Tests
         }
 
         /// <summary>
-        /// Picks the device, presses "Choose firmware file" and chooses the file in the dialog.
+        /// Picks the device and presses a button, without waiting for what the button does.
         /// </summary>
-        public static void ChooseFirmware(ProgramFixture program, string label, string file)
+        public static void Press(ProgramFixture program, string label, string button)
         {
             object device = Device(program, label);
             program.Window.BeginInvoke(new Action(() =>
             {
                 ((ComboBox)program.Find("comboBox1")).SelectedItem = device;
-                ((Button)program.Find("button1")).PerformClick();
+                ((Button)program.Find(button)).PerformClick();
             }));
+        }
+
+        /// <summary>
+        /// Picks the device, presses "Choose firmware file" and chooses the file in the dialog.
+        /// </summary>
+        public static void ChooseFirmware(ProgramFixture program, string label, string file)
+        {
+            Press(program, label, "button1");
             Form dialog = Wait.For(() => OtherForm(program, "Open"), 30);
             dialog.Invoke(new Action(() =>
             {
