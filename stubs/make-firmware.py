@@ -5,6 +5,8 @@
       a zip encrypted with the password "00000000" + the product id in hex (8 digits for a
       serial product, 4 with --transmitter) holding one .dli: an 8-byte header, then N packets
       of 140 bytes that start with the version.
+  make-firmware.py dli OUT --version 1.2.3 [--packets N]
+      that .dli alone.
   make-firmware.py cci OUT --version 1.2.3.4 [--packet-size 128] [--packets N]
       2 bytes packet size (high byte first), packet size + 2 bytes of name, then N packets that
       start with the version.
@@ -21,7 +23,7 @@ def payload(version, length):
 
 def main():
     parser = argparse.ArgumentParser(description=__doc__, formatter_class=argparse.RawDescriptionHelpFormatter)
-    parser.add_argument("format", choices=["crmx", "cci"])
+    parser.add_argument("format", choices=["crmx", "dli", "cci"])
     parser.add_argument("out")
     parser.add_argument("--product", type=lambda s: int(s, 0), default=0)
     parser.add_argument("--transmitter", action="store_true", help="a 2-byte transmitter product id")
@@ -41,10 +43,16 @@ def main():
             f.write(args.packet_size.to_bytes(2, "big") + name + payload(version, args.packet_size * args.packets))
         return
 
+    dli = b"DLI\x01" + (args.packets * 140).to_bytes(4, "little") + payload(version, 140 * args.packets)
+    if args.format == "dli":
+        with open(out, "wb") as f:
+            f.write(dli)
+        return
+
     password = "00000000" + ("%04X" if args.transmitter else "%08X") % args.product
     with tempfile.TemporaryDirectory() as folder:
         with open(os.path.join(folder, args.name), "wb") as f:
-            f.write(b"DLI\x01" + (args.packets * 140).to_bytes(4, "little") + payload(version, 140 * args.packets))
+            f.write(dli)
         subprocess.run(["zip", "-q", "-P", password, out, args.name], cwd=folder, check=True)
 
 
