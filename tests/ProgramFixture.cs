@@ -22,7 +22,15 @@ namespace Impostor.Tests
             ui.Start();
             Window = Wait.For(() => Application.OpenForms.OfType<UpdateForm>().FirstOrDefault(), 30);
             Wait.For(() => Window.IsHandleCreated && Window.Visible, 30);
+            FirstTitle = OnUi(() => Window.Text);
+            FirstStatus = Status;
         }
+
+        /// <summary>
+        /// The window's title and status as it opened, before any test used it.
+        /// </summary>
+        public string FirstTitle { get; private set; }
+        public string FirstStatus { get; private set; }
 
         /// <summary>
         /// Runs f on the window's thread.

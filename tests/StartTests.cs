@@ -15,8 +15,8 @@ namespace Impostor.Tests
         [Fact]
         public void StartOpensTheWindowSearchingForDevices()
         {
-            Assert.Equal("CRMX Update Utility", program.OnUi(() => program.Window.Text));
-            Assert.Equal("Searching for devices...", program.Status);
+            Assert.Equal("CRMX Update Utility", program.FirstTitle);
+            Assert.Equal("Searching for devices...", program.FirstStatus);
         }
     }
 }
