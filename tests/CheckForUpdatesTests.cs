@@ -31,36 +31,24 @@ namespace Impostor.Tests
         {
             Process tx = StandIns.Start("transmitter", n + " --mac 00:50:c2:00:02:" + n.ToString("x2")
                 + " --label Check" + n + " --version " + version + " --product 0x1234");
-            Process server = UpdateServer(serverOptions);
-            try
+            StandIns.Running(tx, () => StandIns.Running(UpdateServer(serverOptions), () =>
             {
                 User.Press(program, "Check" + n + "@10.201.0." + (n + 1) + " (" + version + ")", "button2");
                 User.Answer(program, message, answer);
-            }
-            finally
-            {
-                StandIns.Stop(server);
-                StandIns.Stop(tx);
-            }
+            }));
         }
 
         [Fact]
         public void NewerFirmwareIsDownloadedAndInstalled()
         {
             Process tx = StandIns.Start("transmitter", "21 --mac 00:50:c2:00:02:21 --label Older --version 1.0.0 --product 0x1234");
-            Process server = UpdateServer("");
-            try
+            StandIns.Running(tx, () => StandIns.Running(UpdateServer(""), () =>
             {
                 User.Press(program, "Older@10.201.0.22 (1.0.0)", "button2");
                 User.Answer(program, "Device firmware: 1.0.0\nLatest firmware: 1.3.0\n\nDo you wish to upgrade to the latest firmware?", DialogResult.Yes);
                 User.WaitForStatus(program, "Update complete.", 60);
                 User.Device(program, "Older@10.201.0.22 (1.3.0)");
-            }
-            finally
-            {
-                StandIns.Stop(server);
-                StandIns.Stop(tx);
-            }
+            }));
         }
 
         [Fact]

@@ -46,51 +46,39 @@ namespace Impostor.Tests
         public void ADeviceAppearsAndAStoppedOneLeavesTheList()
         {
             Process device = StandIns.Start("serial-device.py", "classic /dev/ttyUSB4 --product 0x10000101 --version 4.5.6 --serial NOVATX0001");
-            try
-            {
-                User.Device(program, "Nova TX (4.5.6)");
-            }
-            finally
-            {
-                StandIns.Stop(device);
-            }
+            StandIns.Running(device, () => User.Device(program, "Nova TX (4.5.6)"));
             User.WaitUntilGone(program, "Nova TX (4.5.6)");
+        }
+
+        private void Update(string product, string file, string updated)
+        {
+            User.ChooseFirmware(program, product, file);
+            User.WaitForStatus(program, "Update complete.", 120);
+            User.Device(program, updated);
         }
 
         [Fact]
         public void ClassicProductIsUpdatedFromCrmx()
         {
-            string file = StandIns.Firmware("novarx.crmx", "crmx --product 0x10000102 --version 2.3.4");
-            User.ChooseFirmware(program, "Nova RX (", file);
-            User.WaitForStatus(program, "Update complete.", 120);
-            User.Device(program, "Nova RX (2.3.4)");
+            Update("Nova RX (", StandIns.Firmware("novarx.crmx", "crmx --product 0x10000102 --version 2.3.4"), "Nova RX (2.3.4)");
         }
 
         [Fact]
         public void CrmxChipIsUpdatedFromCci()
         {
-            string file = StandIns.Firmware("chip.cci", "cci --version 1.0.2.7");
-            User.ChooseFirmware(program, "CRMXchip DMX (", file);
-            User.WaitForStatus(program, "Update complete.", 120);
-            User.Device(program, "CRMXchip DMX (1.0.2.7)");
+            Update("CRMXchip DMX (", StandIns.Firmware("chip.cci", "cci --version 1.0.2.7"), "CRMXchip DMX (1.0.2.7)");
         }
 
         [Fact]
         public void DaliInterfaceIsUpdatedThroughItsBootloader()
         {
-            string file = StandIns.Firmware("dali.crmx", "crmx --product 0x1235 --version 1.2.0");
-            User.ChooseFirmware(program, "DALI Interface (", file);
-            User.WaitForStatus(program, "Update complete.", 120);
-            User.Device(program, "DALI Interface (1.2.0)");
+            Update("DALI Interface (", StandIns.Firmware("dali.crmx", "crmx --product 0x1235 --version 1.2.0"), "DALI Interface (1.2.0)");
         }
 
         [Fact]
         public void OemProxyIsUpdatedThroughItsFileSystem()
         {
-            string file = StandIns.Firmware("proxy.crmx", "crmx --product 0x1337 --version 3.1.0 --packets 6");
-            User.ChooseFirmware(program, "OEM Proxy (", file);
-            User.WaitForStatus(program, "Update complete.", 120);
-            User.Device(program, "OEM Proxy (3.1.0)");
+            Update("OEM Proxy (", StandIns.Firmware("proxy.crmx", "crmx --product 0x1337 --version 3.1.0 --packets 6"), "OEM Proxy (3.1.0)");
         }
 
         [Fact]

@@ -52,6 +52,21 @@ namespace Impostor.Tests
             }
         }
 
+        /// <summary>
+        /// Runs the job while the stand-in runs, and stops it after.
+        /// </summary>
+        public static void Running(Process process, Action job)
+        {
+            try
+            {
+                job();
+            }
+            finally
+            {
+                Stop(process);
+            }
+        }
+
         public static string Firmware(string name, string arguments)
         {
             string path = Path.Combine(Work, name);

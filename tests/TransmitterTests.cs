@@ -26,97 +26,67 @@ namespace Impostor.Tests
         [Fact]
         public void UnicastTransmitterIsFoundWithItsVersion()
         {
-            Process tx = Transmitter(11, "--label Uni --version 1.4.2");
-            try
+            StandIns.Running(Transmitter(11, "--label Uni --version 1.4.2"), () =>
             {
                 User.Device(program, "Uni@10.201.0.12 (1.4.2)");
-            }
-            finally
-            {
-                StandIns.Stop(tx);
-            }
+            });
         }
 
         [Fact]
         public void MulticastTransmitterIsFoundWithItsVersion()
         {
-            Process tx = Transmitter(12, "--label Multi --version 2.0.5 --multicast");
-            try
+            StandIns.Running(Transmitter(12, "--label Multi --version 2.0.5 --multicast"), () =>
             {
                 User.Device(program, "Multi@10.201.0.13 (2.0.5)");
-            }
-            finally
-            {
-                StandIns.Stop(tx);
-            }
+            });
         }
 
         [Fact]
         public void TransmitterIsUpdatedOverFtp()
         {
-            Process tx = Transmitter(13, "--label Ftp --version 1.0.0 --product 0x1234 --ftp-password FTP_PASSWORD_3");
-            try
+            StandIns.Running(Transmitter(13, "--label Ftp --version 1.0.0 --product 0x1234 --ftp-password FTP_PASSWORD_3"), () =>
             {
                 string file = StandIns.Firmware("tx.crmx", "crmx --transmitter --product 0x1234 --version 1.1.0");
                 User.ChooseFirmware(program, "Ftp@10.201.0.14 (1.0.0)", file);
                 User.WaitForStatus(program, "Flashing device...", 60);
                 User.WaitForStatus(program, "Update complete.", 60);
                 User.Device(program, "Ftp@10.201.0.14 (1.1.0)");
-            }
-            finally
-            {
-                StandIns.Stop(tx);
-            }
+            });
         }
 
         [Fact]
         public void LoginFallsBackToTheSecondUser()
         {
-            Process tx = Transmitter(14, "--label Fallback --version 1.0.0 --ftp-user novatrx --ftp-password FTP_FALLBACK_PASSWORD");
-            try
+            StandIns.Running(Transmitter(14, "--label Fallback --version 1.0.0 --ftp-user novatrx --ftp-password FTP_FALLBACK_PASSWORD"), () =>
             {
                 string file = StandIns.Firmware("fallback.crmx", "crmx --transmitter --product 0x1234 --version 1.2.0");
                 User.ChooseFirmware(program, "Fallback@10.201.0.15 (1.0.0)", file);
                 User.Device(program, "Fallback@10.201.0.15 (1.2.0)");
-            }
-            finally
-            {
-                StandIns.Stop(tx);
-            }
+            });
         }
 
         [Fact]
         public void FirmwareForAnotherProductIsRefused()
         {
-            Process tx = Transmitter(15, "--label Other --version 1.0.0 --product 0x1234");
-            try
+            StandIns.Running(Transmitter(15, "--label Other --version 1.0.0 --product 0x1234"), () =>
             {
                 string file = StandIns.Firmware("other.crmx", "crmx --transmitter --product 0x4321 --version 9.9.9");
                 User.ChooseFirmware(program, "Other@10.201.0.16 (1.0.0)", file);
                 User.Answer(program, "The password did not match.", DialogResult.OK);
                 User.WaitForStatus(program, "Searching for devices...", 30);
-            }
-            finally
-            {
-                StandIns.Stop(tx);
-            }
+            });
         }
 
         [Fact]
         public void TransmitterWithoutFtpCannotBeReached()
         {
-            Process tx = Transmitter(16, "--label Silent --version 1.0.0 --no-ftp");
-            try
+            StandIns.Running(Transmitter(16, "--label Silent --version 1.0.0 --no-ftp"), () =>
             {
                 string file = StandIns.Firmware("silent.crmx", "crmx --transmitter --product 0x1234 --version 1.2.0");
                 User.ChooseFirmware(program, "Silent@10.201.0.17 (1.0.0)", file);
                 User.Answer(program, "Could not connect to device. Check your IP settings", DialogResult.OK);
                 User.WaitForStatus(program, "Update failed.", 30);
-            }
-            finally
-            {
-                StandIns.Stop(tx);
-            }
+            });
         }
     }
 }
