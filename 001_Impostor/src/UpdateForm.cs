@@ -27,8 +27,6 @@ namespace Impostor
         {
             InitializeComponent();
             PopulateDictionary();
-            // The scan and the transmitter listener Invoke on this form, which needs its handle.
-            IntPtr handle = this.Handle;
             Transport.Instance.Parent = this;
             Transport.Instance.Initialize();
 
