@@ -27,9 +27,8 @@ class Transmitter:
         self.args = args
         self.mac = bytes.fromhex(args.mac.replace(":", ""))
         self.version = [int(part) for part in args.version.split(".")]
-        self.power = 2
         self.proxy = 0x01
-        self.settings = {}
+        self.settings = {PARAM_OUTPUT_POWER: 2}
         self.files = {}
         self.rebooting_until = 0
 
@@ -59,13 +58,9 @@ class Transmitter:
         if command == 0 and payload[0:1] == b"G":
             if payload[1] == PARAM_FIRMWARE_VERSION:
                 answer = payload[0:2] + bytes(self.version)
-            elif payload[1] == PARAM_OUTPUT_POWER:
-                answer = payload[0:2] + bytes([self.power])
             else:
                 answer = payload[0:2] + bytes([self.settings.get(payload[1], 0)])
         elif command == 0 and payload[0:1] == b"S" and len(payload) >= 3:
-            if payload[1] == PARAM_OUTPUT_POWER:
-                self.power = payload[2]
             self.settings[payload[1]] = payload[2]
             answer = payload
         elif command == 6 and payload[0:1] == b"\x04":
