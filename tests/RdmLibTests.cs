@@ -55,6 +55,7 @@ namespace Impostor.Tests
             reply[reply.Length - 1] ^= 0x01;
             Assert.False(new RdmResponse(reply).IsValid);
             Assert.False(new RdmResponse(Slice(reply, 0, 20)).IsValid);
+            Assert.False(new RdmResponse(Slice(reply, 0, 24)).IsValid);
         }
 
         private static byte[] Slice(byte[] bytes, int start, int length)

@@ -122,12 +122,12 @@ namespace RdmLib
         private byte checksumLow;
 
         /// <summary>
-        /// The first received byte is dropped so that index 0 is the start code. Fewer than 24
-        /// input bytes are rejected before any parsing.
+        /// The first received byte is dropped so that index 0 is the start code. Fewer than 25
+        /// input bytes, too few for the fields up to the PDL, are rejected before any parsing.
         /// </summary>
         public RdmResponse(byte[] stream)
         {
-            if (stream.Length >= 24)
+            if (stream.Length >= 25)
             {
                 byte[] newStream = stream;
                 stream = new byte[newStream.Length - 1];
