@@ -23,6 +23,11 @@ namespace Impostor.Tests
             };
         }
 
+        public Process NovaRx
+        {
+            get { return devices[0]; }
+        }
+
         public void Dispose()
         {
             foreach (Process device in devices)
@@ -36,10 +41,12 @@ namespace Impostor.Tests
     public class SerialDeviceTests : IClassFixture<SerialDevices>
     {
         private readonly ProgramFixture program;
+        private readonly SerialDevices devices;
 
         public SerialDeviceTests(ProgramFixture program, SerialDevices devices)
         {
             this.program = program;
+            this.devices = devices;
         }
 
         [Fact]
@@ -79,6 +86,24 @@ namespace Impostor.Tests
         public void OemProxyIsUpdatedThroughItsFileSystem()
         {
             Update("OEM Proxy (", StandIns.Firmware("proxy.crmx", "crmx --product 0x1337 --version 3.1.0 --packets 6"), "OEM Proxy (3.1.0)");
+        }
+
+        [Fact]
+        public void ADeviceFoundAgainWhileAnUpdateWaitsForTheScanLeavesTheWindowAnswering()
+        {
+            // The Nova RX (the last port the scan reaches) stops answering and leaves the list,
+            // then answers again while the program waits for the scan before it updates the chip.
+            string novaRx = User.Device(program, "Nova RX (").ToString();
+            StandIns.Signal(devices.NovaRx, "STOP");
+            User.WaitUntilGone(program, novaRx);
+            StandIns.Signal(devices.NovaRx, "CONT");
+            // The next search starts a second after the list changed.
+            System.Threading.Thread.Sleep(2000);
+            User.ChooseFirmware(program, "CRMXchip DMX (", StandIns.Firmware("chip.cci", "cci --version 1.0.2.7"));
+            Assert.True(program.Window.BeginInvoke(new Action(() => { })).AsyncWaitHandle.WaitOne(60000),
+                "The window stopped answering.");
+            User.WaitForStatus(program, "Update complete.", 120);
+            User.Device(program, novaRx);
         }
 
         [Fact]

@@ -53,6 +53,15 @@ namespace Impostor.Tests
         }
 
         /// <summary>
+        /// Sends the stand-in a signal: STOP holds it, as a device that stops answering; CONT lets
+        /// it go on.
+        /// </summary>
+        public static void Signal(Process process, string signal)
+        {
+            Process.Start("kill", "-" + signal + " " + process.Id).WaitForExit();
+        }
+
+        /// <summary>
         /// Runs the job while the stand-in runs, and stops it after.
         /// </summary>
         public static void Running(Process process, Action job)

@@ -170,8 +170,8 @@ namespace Impostor
                 comboBox1.SelectedIndex = 0;
             }
 
-            Thread t = new Thread(ScanForSerialDevices);
-            t.Start();
+            scanThread = new Thread(ScanForSerialDevices);
+            scanThread.Start();
         }
 
         public delegate void AddTransmitterDelegate(Transmitter device);
@@ -538,8 +538,10 @@ namespace Impostor
                     updateRunning = true;
                     try
                     {
+                        // The scan may still Invoke on this thread before it ends.
                         while (scanThread.IsAlive)
                         {
+                            Application.DoEvents();
                             Thread.Sleep(100);
                         }
                     }
@@ -667,6 +669,7 @@ namespace Impostor
                     {
                         while (scanThread.IsAlive)
                         {
+                            Application.DoEvents();
                             Thread.Sleep(100);
                         }
                     }
