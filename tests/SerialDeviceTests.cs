@@ -107,6 +107,21 @@ namespace Impostor.Tests
         }
 
         [Fact]
+        public void ChipThatTakesNoPacketFailsAndItsPortIsFreed()
+        {
+            Process chip = StandIns.Start("serial-device.py", "chip /dev/ttyUSB5 --version 2.0.0.0 --serial CHIP0005");
+            StandIns.Running(chip, () =>
+            {
+                string port = StandIns.Output("readlink", "/dev/ttyUSB5").Trim();
+                string file = StandIns.Firmware("chip64.cci", "cci --version 2.0.0.1 --packet-size 64");
+                User.ChooseFirmware(program, "CRMXchip DMX (2.0.0.0)", file);
+                User.Answer(program, "Failed to upload firmware.", DialogResult.OK);
+                Wait.For(() => !StandIns.Output("ls", "-l /proc/" + Process.GetCurrentProcess().Id + "/fd")
+                    .Contains("-> " + port + "\n"), 60);
+            });
+        }
+
+        [Fact]
         public void FirmwareForAnotherProductIsRefused()
         {
             string file = StandIns.Firmware("novatx.crmx", "crmx --product 0x10000101 --version 9.9.9");

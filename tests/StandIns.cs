@@ -62,6 +62,20 @@ namespace Impostor.Tests
         }
 
         /// <summary>
+        /// What a command prints.
+        /// </summary>
+        public static string Output(string command, string arguments)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(command, arguments);
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            using (Process process = Process.Start(info))
+            {
+                return process.StandardOutput.ReadToEnd();
+            }
+        }
+
+        /// <summary>
         /// Runs the job while the stand-in runs, and stops it after.
         /// </summary>
         public static void Running(Process process, Action job)

@@ -38,6 +38,7 @@ namespace Impostor
                         uploadSuccessful = SerialUpdateFile(firmwareFile);
                         if (!uploadSuccessful)
                         {
+                            serialPort.Close();
                             MessageBox.Show("Failed to upload firmware.");
 
                             // Update status bar
@@ -83,6 +84,8 @@ namespace Impostor
                                     else
                                     {
                                         uploadSuccessful = false;
+                                        RdmProgrammer.CloseSerialPort();
+                                        serialPort?.Close();
 
                                         MessageBox.Show("Failed to upload firmware.");
 
@@ -97,8 +100,11 @@ namespace Impostor
                                 catch (Exception ex)
                                 {
                                     uploadSuccessful = false;
+                                    RdmProgrammer.CloseSerialPort();
+                                    serialPort?.Close();
 
-                                    MessageBox.Show("Wrong firmware for selected product.");
+                                    MessageBox.Show(ex is BadPasswordException ? "Wrong firmware for selected product."
+                                        : "Failed to upload firmware. " + ex.Message);
 
                                     parent.Invoke(new UpdateStatusLabelDelegate(parent.UpdateStatusLabel),
                                         new Object[] { "Searching for devices..." });
