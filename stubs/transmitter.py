@@ -97,6 +97,7 @@ def management(tx, sock):
     while True:
         data, _ = sock.recvfrom(2048)
         if data[0:2] == b"\x68\x00" and data[2:8] == tx.mac and tx.online():
+            time.sleep(tx.args.answer_delay)
             sock.sendto(b"\x69\x00" + tx.mac + b"UL" + tx.args.product.to_bytes(2, "big"), MANAGEMENT)
 
 
@@ -179,6 +180,7 @@ def main():
     parser.add_argument("--ftp-user", default="novaupdater")
     parser.add_argument("--ftp-password", default="FTP_PASSWORD_1", help="one of FtpUploader's passwords")
     parser.add_argument("--no-ftp", action="store_true", help="do not answer FTP")
+    parser.add_argument("--answer-delay", type=float, default=0, help="seconds it takes to answer the product request")
     args = parser.parse_args()
     tx = Transmitter(args)
 

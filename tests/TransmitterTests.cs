@@ -42,6 +42,18 @@ namespace Impostor.Tests
         }
 
         [Fact]
+        public void TransmittersAnnouncingTogetherAreBothFound()
+        {
+            // The first answers its product request after the second has announced itself.
+            StandIns.Running(Transmitter(17, "--label Slow --version 1.0.0 --answer-delay 3"), () =>
+                StandIns.Running(Transmitter(18, "--label Quick --version 1.0.0"), () =>
+                {
+                    User.Device(program, "Quick@10.201.0.19 (1.0.0)");
+                    User.Device(program, "Slow@10.201.0.18 (1.0.0)");
+                }));
+        }
+
+        [Fact]
         public void TransmitterIsUpdatedOverFtp()
         {
             StandIns.Running(Transmitter(13, "--label Ftp --version 1.0.0 --product 0x1234 --ftp-password FTP_PASSWORD_3"), () =>

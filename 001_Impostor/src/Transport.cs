@@ -58,7 +58,7 @@ namespace Impostor
         private byte retries = 0;
         private static readonly byte RETRIES = 5;
         public Form Parent { get; set; }
-        private bool hasSentProductRequest = false;
+        private HashSet<string> productRequestsSent = new HashSet<string>();
         private static Transport instance = null;
 		private Transport()
 		{
@@ -362,7 +362,7 @@ namespace Impostor
 						seenTransmitters.Add(mac, tx);
 
 						// Asks the new device for its product information, addressed by MAC with
-						// the fixed password. The flag lets the next 0x69 reply through.
+						// the fixed password. Its MAC lets its 0x69 reply through once.
 						byte[] macWithParams = new byte[2] { 0x68, 0x00 };
 
 						macWithParams = Utilities.AddAll(macWithParams, macAddress);
@@ -370,17 +370,16 @@ namespace Impostor
 
 						SendManagementMessage(macWithParams);
                         
-                        hasSentProductRequest = true;
+                        productRequestsSent.Add(mac);
 					}
 				}
-				else if (receiveBuffer[0] == 0x69 && receiveBuffer[1] == 0x00 && hasSentProductRequest)
+				else if (receiveBuffer[0] == 0x69 && receiveBuffer[1] == 0x00)
 				{   // after receiving this response, you can shutdown the streaming
 
-                    hasSentProductRequest = false;
 					byte[] b = receiveBuffer;
 					byte[] macAddress = Utilities.SubArray(b, 2, 6);
 					string mac = Utilities.ArrayToSeparatedString(macAddress, ':');
-					if (seenTransmitters.ContainsKey(mac))
+					if (productRequestsSent.Remove(mac) && seenTransmitters.ContainsKey(mac))
 					{
 						Transmitter tx = seenTransmitters[mac];
 
