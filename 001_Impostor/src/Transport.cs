@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Text;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -19,7 +21,7 @@ namespace Impostor
 		/// The key is the MAC written as colon-separated text. It is accessed from the listener
 		/// thread, and RemoveTransmitter may be called from other threads.
 		/// </summary>
-		private Dictionary<string, Transmitter> seenTransmitters = new Dictionary<string, Transmitter>();
+		private ConcurrentDictionary<string, Transmitter> seenTransmitters = new ConcurrentDictionary<string, Transmitter>();
 
 		#region Variables for NOVANET comm
 		private static readonly byte MAGIC_NUMBER = 0x2A;
@@ -171,15 +173,17 @@ namespace Impostor
 		public void Stop()
 		{
             // Closing the socket unblocks Receive with an exception, which the listener catches.
-            // The loop then ends on the cleared flag. The unicast socket stays open.
+            // The loop then ends on the cleared flag.
             isListening = false;
             managementSocket.Close();
             novaNetMulticastSocket.Close();
+            novaNetUnicastSocket.Close();
         }
 
 		/// <summary>
 		/// Send a NOVA_NET message to a transmitter and return the response data.
 		/// </summary>
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public byte[] SendNovaNetMessage(byte[] messageBuffer, byte command, Transmitter tx)
 		{
             // Unicast headers drop the 16-byte multicast prefix. Every offset below is shifted
@@ -260,11 +264,12 @@ namespace Impostor
                     count = novaNetUnicastSocket.Receive(data);
                 }
                 System.Diagnostics.Debug.Print("My transaction number: " + transactionNumber + " response: " + data[17 - addressAdjust]);
-                // A mismatched transaction number is only logged. The data is still returned
-                // below, and retries is not reset.
+                // A mismatched transaction number is a late reply to an earlier request: it is
+                // retried below like a timeout.
                 if (data[17 - addressAdjust] != transactionNumber)
                 {
                     System.Diagnostics.Debug.Print("I should retry now");
+                    throw new TimeoutException("Reply to another transaction");
                 }
                 else
                 {
@@ -275,9 +280,9 @@ namespace Impostor
             {
                 System.Diagnostics.Debug.Print("EXCEPTION Throw, attempting retry #: " + retries + ". Exception was: " + e.StackTrace);
 
-                // Timeouts and socket errors resend the original payload, up to RETRIES extra
-                // attempts. The retries counter is shared, so it only returns to 0 after a
-                // matching reply.
+                // Timeouts, socket errors and replies to other transactions resend the original
+                // payload, up to RETRIES extra attempts. The retries counter is shared, so it only
+                // returns to 0 after a matching reply.
                 if (retries < RETRIES)
                 {
                     retries += 1;
@@ -359,7 +364,7 @@ namespace Impostor
 
 						this.ParseImAliveMessageAndSetTransmitterProperties(receiveBuffer, ref tx);
 
-						seenTransmitters.Add(mac, tx);
+						seenTransmitters.TryAdd(mac, tx);
 
 						// Asks the new device for its product information, addressed by MAC with
 						// the fixed password. Its MAC lets its 0x69 reply through once.
@@ -409,9 +414,9 @@ namespace Impostor
                             }
                             catch
                             {
-                                // Any failure here, including Invoke on a closed form, ends the
-                                // listener thread for good.
-                                return;
+                                // A failure here, such as Invoke on a closed form, drops this
+                                // device and the listener goes on.
+                                continue;
                             }
 						}
 					}
@@ -464,7 +469,8 @@ namespace Impostor
 
         internal void RemoveTransmitter(Transmitter device)
         {
-            this.seenTransmitters.Remove(Utilities.ArrayToSeparatedString(device.MacAddress, ':'));
+            Transmitter removed;
+            this.seenTransmitters.TryRemove(Utilities.ArrayToSeparatedString(device.MacAddress, ':'), out removed);
         }
     }
 }
