@@ -263,11 +263,11 @@ namespace Impostor
             buffer = Utilities.AddAll(buffer, SET_DEVICE_LABEL);
             buffer = Utilities.AddAll(buffer, MacAddress);
             // The length byte is the label's character count. The buffer that follows is fixed at
-            // 31 bytes, so a label longer than 31 characters throws IndexOutOfRange.
-            buffer = Utilities.Add(buffer, (byte)DeviceLabel.Length);
+            // 31 bytes, so a longer label is cut to its first 31 characters.
+            buffer = Utilities.Add(buffer, (byte)Math.Min(DeviceLabel.Length, 31));
 
             byte[] modifiable = new byte[31];
-            for (int i = 0; i < DeviceLabel.ToCharArray().Length; i++)
+            for (int i = 0; i < DeviceLabel.ToCharArray().Length && i < modifiable.Length; i++)
             {
                 // Each char is cut to its low byte, so characters outside Latin-1 lose data.
                 modifiable[i] = (byte)DeviceLabel.ToCharArray()[i];
