@@ -472,7 +472,13 @@ namespace Impostor
                     foreach (String deviceId in devicesToRemove)
                     {
                         SerialDevice device = foundSerialDevices[deviceId];
-                        this.Invoke(new RemoveDeviceDelegate(this.RemoveDevice), new Object[] { device });
+                        try
+                        {
+                            this.Invoke(new RemoveDeviceDelegate(this.RemoveDevice), new Object[] { device });
+                        }
+                        catch (Exception)
+                        {
+                        }
                     }
                     devicesToRemove.Clear();
                 }
@@ -507,7 +513,7 @@ namespace Impostor
             }
             catch (Exception e)
             {
-                return new byte[0];
+                throw;
             }
         }
 
@@ -711,8 +717,12 @@ namespace Impostor
 
         private String checkForUpdate(String productId, String version)
         {
-            return new StreamReader(WebRequest.Create(String.Format("https://dl.firmware-vendor.example/firmware/crmx/update.php?product={0}&current={1}",
-                productId, version)).GetResponse().GetResponseStream()).ReadToEnd();
+            using (WebResponse response = WebRequest.Create(String.Format("https://dl.firmware-vendor.example/firmware/crmx/update.php?product={0}&current={1}",
+                productId, version)).GetResponse())
+            using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+            {
+                return reader.ReadToEnd();
+            }
         }
 
 
