@@ -119,6 +119,7 @@ namespace Impostor.Tests
                 Wait.For(() => !StandIns.Output("ls", "-l /proc/" + Process.GetCurrentProcess().Id + "/fd")
                     .Contains("-> " + port + "\n"), 60);
             });
+            User.WaitUntilGone(program, "CRMXchip DMX (2.0.0.0)");
         }
 
         [Fact]
