@@ -47,7 +47,7 @@ namespace Impostor.Tests
         {
             if (!process.HasExited)
             {
-                Process.Start("kill", "-TERM " + process.Id).WaitForExit();
+                Signal(process, "TERM");
                 process.WaitForExit(10000);
             }
         }
