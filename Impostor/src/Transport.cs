@@ -350,11 +350,11 @@ namespace Impostor
 						{
 							this.ParseImAliveMessageAndSetTransmitterProperties(receiveBuffer, ref tx);
 
-                            if (this.Parent is Form1)
+                            if (this.Parent is TransmitterListForm)
                             {
                                 // UI updates must go through Invoke because this code runs on the
                                 // listener thread.
-                                this.Parent.Invoke(new Form1.TransmitterIsOnlineDelegate(((Form1)Parent).TransmitterIsOnline), new object[] { tx });
+                                this.Parent.Invoke(new TransmitterListForm.TransmitterIsOnlineDelegate(((TransmitterListForm)Parent).TransmitterIsOnline), new object[] { tx });
                             }
 						}
 					}
@@ -403,9 +403,9 @@ namespace Impostor
                                 tx.IsProxyEnabled();
 								tx.GetFirmwareVersion();
 
-                                if (Parent is Form1)
+                                if (Parent is TransmitterListForm)
                                 {
-                                    this.Parent.Invoke(new Form1.AddDeviceDelegate(((Form1)this.Parent).AddDevice), new object[] { tx });
+                                    this.Parent.Invoke(new TransmitterListForm.AddDeviceDelegate(((TransmitterListForm)this.Parent).AddDevice), new object[] { tx });
                                 }
                                 else if (Parent is UpdateForm)
                                 {

@@ -6,9 +6,9 @@ namespace Impostor
     /// <summary>
     /// Lists the transmitters that Transport hands it.
     /// </summary>
-    public partial class Form1 : Form
+    public partial class TransmitterListForm : Form
     {
-        public Form1()
+        public TransmitterListForm()
         {
             InitializeComponent();
         }

@@ -1,6 +1,6 @@
 namespace Impostor
 {
-    partial class Form1
+    partial class TransmitterListForm
     {
         /// <summary>
         /// Required designer variable.
@@ -39,13 +39,13 @@ namespace Impostor
             this.listBox1.Size = new System.Drawing.Size(302, 95);
             this.listBox1.TabIndex = 0;
             // 
-            // Form1
+            // TransmitterListForm
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(326, 119);
             this.Controls.Add(this.listBox1);
-            this.Name = "Form1";
+            this.Name = "TransmitterListForm";
             this.Text = "Transmitters";
             this.ResumeLayout(false);
 
