@@ -110,10 +110,10 @@ namespace Impostor
                     if (possibleAddresses.Count > 1)
                     {
                         // ask the user to choose which NIC to use.
-                        Form selectNic = new SelectNICDialog(possibleAddresses);
+                        SelectNICDialog selectNic = new SelectNICDialog(possibleAddresses);
                         if (selectNic.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                         {
-                            nicIp = ((SelectNICDialog)selectNic).SelectedIpAddress;
+                            nicIp = selectNic.SelectedIpAddress;
                         }
                     }
                     #endregion 
@@ -222,10 +222,10 @@ namespace Impostor
             headerBuffer[19 - addressAdjust] = command;
 
             // The payload length is written big-endian into bytes 20 and 21 of the frame.
-            byte[] val = BitConverter.GetBytes((ushort)messageBuffer.Length);
+            byte[] payloadLength = BitConverter.GetBytes((ushort)messageBuffer.Length);
 
-            headerBuffer[20 - addressAdjust] = val[1];
-            headerBuffer[21 - addressAdjust] = val[0];
+            headerBuffer[20 - addressAdjust] = payloadLength[1];
+            headerBuffer[21 - addressAdjust] = payloadLength[0];
 
             if (command == 0)
             {
@@ -368,12 +368,12 @@ namespace Impostor
 
 						// Asks the new device for its product information, addressed by MAC with
 						// the fixed password. Its MAC lets its 0x69 reply through once.
-						byte[] macWithParams = new byte[2] { 0x68, 0x00 };
+						byte[] productRequest = new byte[2] { 0x68, 0x00 };
 
-						macWithParams = Utilities.AddAll(macWithParams, macAddress);
-						macWithParams = Utilities.AddAll(macWithParams, PASSWORD);
+						productRequest = Utilities.AddAll(productRequest, macAddress);
+						productRequest = Utilities.AddAll(productRequest, PASSWORD);
 
-						SendManagementMessage(macWithParams);
+						SendManagementMessage(productRequest);
                         
                         productRequestsSent.Add(mac);
 					}
@@ -381,19 +381,18 @@ namespace Impostor
 				else if (receiveBuffer[0] == 0x69 && receiveBuffer[1] == 0x00)
 				{   // after receiving this response, you can shutdown the streaming
 
-					byte[] b = receiveBuffer;
-					byte[] macAddress = Utilities.SubArray(b, 2, 6);
+					byte[] macAddress = Utilities.SubArray(receiveBuffer, 2, 6);
 					string mac = Utilities.ArrayToSeparatedString(macAddress, ':');
 					if (productRequestsSent.Remove(mac) && seenTransmitters.ContainsKey(mac))
 					{
 						Transmitter tx = seenTransmitters[mac];
 
-						byte[] versionnumber = Utilities.SubArray(b, 0x08, 2);
-						byte[] productId = Utilities.SubArray(b, 0x0A, 2);
+						byte[] marker = Utilities.SubArray(receiveBuffer, 0x08, 2);
+						byte[] productId = Utilities.SubArray(receiveBuffer, 0x0A, 2);
 						tx.ProductId = productId;
 						// Only devices reporting the "UL" marker get their settings queried and
 						// are passed to the UI. Others keep just their ProductId.
-						if (versionnumber[0] == 0x55 && versionnumber[1] == 0x4c) //UL
+						if (marker[0] == 0x55 && marker[1] == 0x4c) //UL
 						{
                             try
                             {
@@ -433,17 +432,17 @@ namespace Impostor
             addr = Utilities.ReverseArray(addr);
             // The port address is taken from the top 16 bits of the reversed 4-byte field. It
             // decides the transport at the end, where an address below 0x203 selects multicast.
-            int FullAddress = (addr[0] << 24) + ((addr[1] & 0xff) << 16) + ((addr[2] & 0xff) << 8) + ((addr[3] & 0xff));
-            int Address = (FullAddress >> 16) & 0xffff;
+            int fullAddress = (addr[0] << 24) + ((addr[1] & 0xff) << 16) + ((addr[2] & 0xff) << 8) + ((addr[3] & 0xff));
+            int portAddress = (fullAddress >> 16) & 0xffff;
             byte[] ipAddress = Utilities.SubArray(buffer, 0xa2, 0x04);
             byte[] subNetMask = Utilities.SubArray(buffer, 0xa6, 0x04);
             subNetMask = Utilities.ReverseArray(subNetMask);
-            bool dhcp = buffer[0xaa] == 0x00 ? false : true;
+            bool dhcp = buffer[0xaa] != 0x00;
             // The label is read as 30 bytes from offset 0x83, while StoreDeviceLabel writes a
             // 31-byte field.
             string deviceLabel = Utilities.ArrayToString(Utilities.SubArray(buffer, 0x83, 30));
-            Transmitter.Protocol protocol = (Transmitter.Protocol)Enum.ToObject(typeof(Transmitter.Protocol),buffer[0x0c]);
-            Transmitter.Mode portMode = (Transmitter.Mode)Enum.ToObject(typeof(Transmitter.Mode), buffer[0x0d]);
+            Transmitter.Protocol protocol = (Transmitter.Protocol)buffer[0x0c];
+            Transmitter.Mode portMode = (Transmitter.Mode)buffer[0x0d];
             //system network tree
             byte subNet = buffer[0x10];
             ushort universe = (ushort)((buffer[0x12] << 8) | buffer[0x11]);
@@ -453,7 +452,7 @@ namespace Impostor
             byte priority = buffer[28];
             // Clearing this turns off the reboot grace check until the next
             // ApplySettingsAndRestart.
-            tx.TimeAtLastReboot = -0;
+            tx.TimeAtLastReboot = 0;
             tx.MacAddress = macAddress;
             tx.IpAddress = ipAddress;
             tx.SubNetMask = subNetMask;
@@ -464,7 +463,7 @@ namespace Impostor
             tx.SubNet = subNet;
             tx.Universe = universe;
             tx.Priority = priority;
-            tx.Multicast = Address < 0x203;
+            tx.Multicast = portAddress < 0x203;
         }
 
         internal void RemoveTransmitter(Transmitter device)
