@@ -60,7 +60,7 @@ namespace Impostor
 
             if (data != null && data.Length > 0)
             {
-                ProxyEnabled = (data[0] == 0x01 ? false : true);
+                ProxyEnabled = data[0] != 0x01;
             }
             else
             {
@@ -101,12 +101,11 @@ namespace Impostor
             
             byte[] data = Transport.Instance.SendNovaNetMessage(buffer, 0x00, this);
 
-            // Byte 2 holds the power index, after the echoed request bytes. Enum.ToObject does not
-            // check the range, so a value above 3 gives an undefined OutputPower and not an error.
+            // Byte 2 holds the power index, after the echoed request bytes. The cast does not check
+            // the range, so a value above 3 gives an undefined OutputPower and not an error.
             if (data != null && data.Length >= 3)
             {
-                byte index = data[2];
-                Power = (OutputPower)Enum.ToObject(typeof(OutputPower), index);
+                Power = (OutputPower)data[2];
             }
             else
             {
@@ -137,8 +136,7 @@ namespace Impostor
         /// </summary>
         public void ResetDevice()
         {
-            byte[] array = new byte[0];
-            Transport.Instance.SendNovaNetMessage(array, 0x04, this);
+            Transport.Instance.SendNovaNetMessage(new byte[0], 0x04, this);
         }
 
 
@@ -151,7 +149,7 @@ namespace Impostor
 
             byte[] buffer = new byte[3];
             buffer[0] = (byte)SET_MESSAGE;
-            buffer[1] = (byte)PARAM_IDENTIFY;
+            buffer[1] = PARAM_IDENTIFY;
             buffer[2] = value;
 
             Transport.Instance.SendNovaNetMessage(buffer, 0x00, this);
@@ -246,7 +244,7 @@ namespace Impostor
             byte[] buffer = new byte[0x06];
             int idleTime = 1500;
 
-            buffer[0x00] = (byte)SET_PROXY_SETTINGS;
+            buffer[0x00] = SET_PROXY_SETTINGS;
             buffer[0x01] = (byte)(ProxyEnabled ? 0x02 : 0x01);
             buffer[0x02] = (byte)(idleTime >> 24);
             buffer[0x03] = (byte)(idleTime >> 16);
