@@ -37,123 +37,123 @@ namespace Impostor
         private void PopulateDictionary()
         {
             // 0x10000101 == Nova TX
-            serialProducts.Add(268435713, "Nova TX");
+            serialProducts.Add(0x10000101, "Nova TX");
 
             // 0x10000102 == Nova RX
-            serialProducts.Add(268435714, "Nova RX");
+            serialProducts.Add(0x10000102, "Nova RX");
 
             // 0x10000111 == OEM TX
-            serialProducts.Add(268435729, "OEM TX");
+            serialProducts.Add(0x10000111, "OEM TX");
 
             // 0x10000112 == OEM RX
-            serialProducts.Add(268435730, "OEM RX");
+            serialProducts.Add(0x10000112, "OEM RX");
 
             // 0x10000113 == OEM RX
-            serialProducts.Add(268435731, "OEM RX");
+            serialProducts.Add(0x10000113, "OEM RX");
 
             // 0x10000202 == Nova RX RDM
-            serialProducts.Add(268435970, "Nova RX RDM");
+            serialProducts.Add(0x10000202, "Nova RX RDM");
 
             // 0x10000212 == OEM RX RDM
-            serialProducts.Add(268435986, "OEM RX RDM");
+            serialProducts.Add(0x10000212, "OEM RX RDM");
 
             // 0x10000302 == Outdoor RX
-            serialProducts.Add(268436226, "Outdoor RX");
+            serialProducts.Add(0x10000302, "Outdoor RX");
 
             // 0x10000303 == Slim RX
-            serialProducts.Add(268436227, "Slim RX");
+            serialProducts.Add(0x10000303, "Slim RX");
 
             // 0x10000306 == OEM DMX FX
-            serialProducts.Add(268436230, "OEM DMX FX");
+            serialProducts.Add(0x10000306, "OEM DMX FX");
 
             // 0x10000307 == OEM RDM FX
-            serialProducts.Add(268436231, "OEM RDM FX");
+            serialProducts.Add(0x10000307, "OEM RDM FX");
 
             // 0x1000030A == OEM DMX FX
-            serialProducts.Add(268436234, "OEM DMX FX");
+            serialProducts.Add(0x1000030A, "OEM DMX FX");
 
             // 0x325421F1 == CRMXchip DMX
-            serialProducts.Add(844374513, "CRMXchip DMX");
+            serialProducts.Add(0x325421F1, "CRMXchip DMX");
 
             // 0x335421F1 == CRMXchip DMX
-            serialProducts.Add(861151729, "CRMXchip DMX");
+            serialProducts.Add(0x335421F1, "CRMXchip DMX");
 
             // 0x010020F1 == TiMo RX RDM
-            serialProducts.Add(16785649, "TiMo RX RDM");
+            serialProducts.Add(0x010020F1, "TiMo RX RDM");
 
             // 0x020020F1 == TiMo FX RDM
-            serialProducts.Add(33562865, "TiMo FX RDM");
+            serialProducts.Add(0x020020F1, "TiMo FX RDM");
 
             // 0x000040F1 == TimoTwo FX RDM
-            serialProducts.Add(16625, "TimoTwo FX RDM");
+            serialProducts.Add(0x000040F1, "TimoTwo FX RDM");
 
             // 0x000050F1 == MoonLite
-            serialProducts.Add(20721, "MoonLite");
+            serialProducts.Add(0x000050F1, "MoonLite");
 
             // 0x020120F1 == Pluggy RX
-            serialProducts.Add(33628401, "Pluggy RX");
+            serialProducts.Add(0x020120F1, "Pluggy RX");
 
             // 0x010120F1 == Pluggy FX
-            serialProducts.Add(16851185, "Pluggy FX");
+            serialProducts.Add(0x010120F1, "Pluggy FX");
 
             // 0x000032F1 == OEM RX RDM rev B
-            serialProducts.Add(13041, "OEM RX RDM rev B");
+            serialProducts.Add(0x000032F1, "OEM RX RDM rev B");
 
             // 0x010032F1 == OEM RX rev B
-            serialProducts.Add(16790257, "OEM RX rev B");
+            serialProducts.Add(0x010032F1, "OEM RX rev B");
 
             // 0x020032F1 == OEM TX rev B
-            serialProducts.Add(33567473, "OEM TX rev B");
+            serialProducts.Add(0x020032F1, "OEM TX rev B");
 
             // 0x030032F1 == OEM DMX FX rev B
-            serialProducts.Add(50344689, "OEM DMX FX rev B");
+            serialProducts.Add(0x030032F1, "OEM DMX FX rev B");
 
             // 0x000031F1 == Nova RX RDM rev B
-            serialProducts.Add(12785, "Nova RX RDM rev B");
+            serialProducts.Add(0x000031F1, "Nova RX RDM rev B");
 
             // 0x010031F1 == Slim RX rev B
-            serialProducts.Add(16790001, "Slim RX rev B");
+            serialProducts.Add(0x010031F1, "Slim RX rev B");
 
             // 0x020031F1 == Outdoor RX rev B
-            serialProducts.Add(33567217, "Outdoor RX rev B");
+            serialProducts.Add(0x020031F1, "Outdoor RX rev B");
 
             // 0x030031F1 == Nova TX rev B
-            serialProducts.Add(50344433, "Nova TX rev B");
+            serialProducts.Add(0x030031F1, "Nova TX rev B");
 
             // 0x040031F1 == Nova RX rev B
-            serialProducts.Add(67121649, "Nova RX rev B");
+            serialProducts.Add(0x040031F1, "Nova RX rev B");
 
             // 0x000030F1 == Nova USB TX
-            serialProducts.Add(12529, "Nova USB TX");
+            serialProducts.Add(0x000030F1, "Nova USB TX");
 
             
             // 0x00001234 == DALI  Interface
-            serialProducts.Add(4660, "DALI Interface");
+            serialProducts.Add(0x00001234, "DALI Interface");
             
             // 0x00001235 == DALI  Interface
-            serialProducts.Add(4661, "DALI Interface");
+            serialProducts.Add(0x00001235, "DALI Interface");
 
             // 0x00001337 == OEM Proxy
-            serialProducts.Add(4919, "OEM Proxy");
+            serialProducts.Add(0x00001337, "OEM Proxy");
 
-            crmxChipProducts.Add(844374513);
-            crmxChipProducts.Add(861151729);
-            crmxChipProducts.Add(33562865);
-            crmxChipProducts.Add(16785649);
-            crmxChipProducts.Add(12529);
-            crmxChipProducts.Add(16625);
-            crmxChipProducts.Add(20721);
-            crmxChipProducts.Add(33628401);
-            crmxChipProducts.Add(16851185);
-            crmxChipProducts.Add(13041);
-            crmxChipProducts.Add(16790257);
-            crmxChipProducts.Add(33567473);
-            crmxChipProducts.Add(50344689);
-            crmxChipProducts.Add(12785);
-            crmxChipProducts.Add(16790001);
-            crmxChipProducts.Add(33567217);
-            crmxChipProducts.Add(50344433);
-            crmxChipProducts.Add(67121649);
+            crmxChipProducts.Add(0x325421F1);
+            crmxChipProducts.Add(0x335421F1);
+            crmxChipProducts.Add(0x020020F1);
+            crmxChipProducts.Add(0x010020F1);
+            crmxChipProducts.Add(0x000030F1);
+            crmxChipProducts.Add(0x000040F1);
+            crmxChipProducts.Add(0x000050F1);
+            crmxChipProducts.Add(0x020120F1);
+            crmxChipProducts.Add(0x010120F1);
+            crmxChipProducts.Add(0x000032F1);
+            crmxChipProducts.Add(0x010032F1);
+            crmxChipProducts.Add(0x020032F1);
+            crmxChipProducts.Add(0x030032F1);
+            crmxChipProducts.Add(0x000031F1);
+            crmxChipProducts.Add(0x010031F1);
+            crmxChipProducts.Add(0x020031F1);
+            crmxChipProducts.Add(0x030031F1);
+            crmxChipProducts.Add(0x040031F1);
         }
 
         // The UpdateForm(List<Transmitter>) constructor creates an update form pre-filled with the given transmitters.
@@ -290,13 +290,13 @@ namespace Impostor
                             Thread.Sleep(1);
 
                             // Send a DMX signal to keep the device in the bootloader
-                            byte[] dmxMessageAttempt2 = new byte[513];
-                            byte[] dmxMessage2 = new byte[] { 0x91, 0x4C, 0x55, 0xB0, 0x07, 0xC0, 0xDE };
-                            for (int i = 0; i < dmxMessage2.Length; i++)
+                            byte[] dmxMessage = new byte[513];
+                            byte[] dmxMessageStart = new byte[] { 0x91, 0x4C, 0x55, 0xB0, 0x07, 0xC0, 0xDE };
+                            for (int i = 0; i < dmxMessageStart.Length; i++)
                             {
-                                dmxMessageAttempt2[i] = dmxMessage2[i];
+                                dmxMessage[i] = dmxMessageStart[i];
                             }
-                            serialPort.Write(dmxMessageAttempt2, 0, dmxMessageAttempt2.Length);
+                            serialPort.Write(dmxMessage, 0, dmxMessage.Length);
 
                             Thread.Sleep(30);
 
@@ -403,12 +403,11 @@ namespace Impostor
                                         if (resp.ParameterData[0] == 0x4C && resp.ParameterData[1] == 0x55 &&
                                             resp.ParameterData[2] == 0x13 && resp.ParameterData[3] == 0x37)
                                         {
-                                            productId = 4919;
+                                            productId = 0x1337;
                                             resp = RdmProgrammer.Get(E120.SOFTWARE_VERSION_LABEL);
                                             if(resp != null) {
-                                                String str = new String(resp.ParameterData
-                                                    .Select(Convert.ToChar).ToArray());
-                                                firmwareString = str.Trim();
+                                                firmwareString = new String(resp.ParameterData
+                                                    .Select(Convert.ToChar).ToArray()).Trim();
                                             }
                                         }
                                     }
@@ -436,7 +435,7 @@ namespace Impostor
                                     }
                                     else
                                     {
-                                        String label = serialProducts[(UInt32)productId] + " (" + firmwareString + ")";
+                                        String label = serialProducts[productId] + " (" + firmwareString + ")";
                                         SerialDevice device = new SerialDevice(firmwareString, portName, productId,
                                             label, RdmProgrammer.GetCurrentUid());
                                         device.LastSeen = Utilities.GetCurrentUnixTime();
@@ -532,7 +531,7 @@ namespace Impostor
             String filename = openFileDialog1.FileName;
             if (filename != "" && comboBox1.Items.Count > 0)
             {
-                Object device = (Object)comboBox1.SelectedItem;
+                Object device = comboBox1.SelectedItem;
                 if (device is Transmitter)
                 {
                     FtpUploader uploader = new FtpUploader((Transmitter)device, filename, this);
@@ -619,7 +618,7 @@ namespace Impostor
 
             if (comboBox1.Items.Count > 0)
             {
-                Object device = (Object)comboBox1.SelectedItem;
+                Object device = comboBox1.SelectedItem;
                 String[] updateCheckResult = checkForUpdate(device);
                 if (updateCheckResult[0] == "false")
                 {
