@@ -222,25 +222,25 @@ namespace Impostor
                         }
 
                         byte[] dliFile = memStream.GetBuffer();
-                        byte[] ar = new byte[memStream.Length];
-                        Array.Copy(dliFile, 0, ar, 0, memStream.Length);
+                        byte[] dliData = new byte[memStream.Length];
+                        Array.Copy(dliFile, 0, dliData, 0, memStream.Length);
 
-                        int numOfPackets = (int)Math.Ceiling((double)((double)memStream.Length / (double)PACKET_LENGTH));
+                        int numOfPackets = (int)Math.Ceiling((double)memStream.Length / PACKET_LENGTH);
                         int currentBytesLeft = (int)memStream.Length;
-                        int packetSize = 128;
+                        int packetSize = PACKET_LENGTH;
                         bool mightHaveError = false;
                         for (int i = 0; i < numOfPackets; i++)
                         {
-                            if (currentBytesLeft == 128)
+                            if (currentBytesLeft == PACKET_LENGTH)
                             {
                                 mightHaveError = true;
                             }
-                            if (currentBytesLeft < 128)
+                            if (currentBytesLeft < PACKET_LENGTH)
                             {
                                 packetSize = currentBytesLeft;
                             }
                             byte[] bytesToUpload = new byte[packetSize];
-                            Array.Copy(ar, i * PACKET_LENGTH, bytesToUpload, 0, packetSize);
+                            Array.Copy(dliData, i * PACKET_LENGTH, bytesToUpload, 0, packetSize);
                             if (!RdmProgrammer.Set(E120.LR_FS_DATA, bytesToUpload))
                             {
                                 Thread.Sleep(325);
@@ -308,7 +308,7 @@ namespace Impostor
                             return false;
                         }
 
-                        int numOfPackets = (int)Math.Ceiling((double)((double)dliFile.Length / (double)PACKET_LENGTH));
+                        int numOfPackets = (int)Math.Ceiling((double)dliFile.Length / PACKET_LENGTH);
                         if ((numOfPackets * PACKET_LENGTH) != dliFile.Length)
                         {
                             return false;
@@ -317,8 +317,8 @@ namespace Impostor
                         for (int i = 0; i < numOfPackets; i++)
                         {
                             parent.Invoke(new UpdateStatusDelegate(parent.UpdateStatus),
-                                new Object[] { numOfPackets * (UpdateForm.SerialUploader.PACKET_LENGTH + 1),
-                                    (1 + i) * (UpdateForm.SerialUploader.PACKET_LENGTH + 1) });
+                                new Object[] { numOfPackets * (PACKET_LENGTH + 1),
+                                    (1 + i) * (PACKET_LENGTH + 1) });
                             if (!RdmProgrammer.UploadBytes(dliFile, (i * PACKET_LENGTH), PACKET_LENGTH))
                             {
                                 return false;
@@ -349,7 +349,7 @@ namespace Impostor
                         Array.Copy(dliFile, 8, dliFile2, 0, dliFile2.Length);
                         dliFile = dliFile2;
 
-                        int numOfPackets = (int)Math.Ceiling((double)((double)dliFile.Length / (double)PACKET_LENGTH));
+                        int numOfPackets = (int)Math.Ceiling((double)dliFile.Length / PACKET_LENGTH);
                         if ((numOfPackets * PACKET_LENGTH) != dliFile.Length)
                         {
                             return false;
@@ -360,11 +360,11 @@ namespace Impostor
                         for (int i = 0; i < numOfPackets; i++)
                         {
                             parent.Invoke(new UpdateStatusDelegate(parent.UpdateStatus),
-                                new Object[] { numOfPackets * (UpdateForm.SerialUploader.PACKET_LENGTH + 1),
-                                (1 + i) * (UpdateForm.SerialUploader.PACKET_LENGTH + 1) });
-                            byte[] blibString = new byte[PACKET_LENGTH];
-                            Array.Copy(dliFile, (i * PACKET_LENGTH), blibString, 0, PACKET_LENGTH);
-                            if (!UploadBytes(blibString))
+                                new Object[] { numOfPackets * (PACKET_LENGTH + 1),
+                                (1 + i) * (PACKET_LENGTH + 1) });
+                            byte[] packet = new byte[PACKET_LENGTH];
+                            Array.Copy(dliFile, (i * PACKET_LENGTH), packet, 0, PACKET_LENGTH);
+                            if (!UploadBytes(packet))
                             {
                                 return false;
                             }
@@ -382,11 +382,11 @@ namespace Impostor
             {
                 try
                 {
-                    bytesToUpload = Utilities.Add((byte)102, bytesToUpload);
+                    bytesToUpload = Utilities.Add((byte)'f', bytesToUpload);
                     serialPort.Write(bytesToUpload, 0, bytesToUpload.Length);
 
-                    UInt16 response = (UInt16)serialPort.ReadChar();
-                    if (response == (UInt16)'1')
+                    char response = (char)serialPort.ReadChar();
+                    if (response == '1')
                     {
                         return true;
                     }
