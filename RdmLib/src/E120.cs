@@ -11,7 +11,7 @@ namespace RdmLib
         /// <summary>
         /// Start code that opens every RDM frame. SC_SUB_MESSAGE must follow it as the second byte.
         /// </summary>
-        public static readonly byte SC_RDM = (0xCC);
+        public static readonly byte SC_RDM = 0xCC;
         public static readonly byte SC_SUB_MESSAGE = 0x01;
 
         /// <summary>

@@ -58,7 +58,7 @@ namespace RdmLib
                 return true;
             } catch (Exception) {
                 System.Threading.Thread.Sleep(10);
-                return OpenSerialPort(portName, retries = retries - 1);
+                return OpenSerialPort(portName, retries - 1);
             }
         }
 
@@ -94,7 +94,7 @@ namespace RdmLib
 		/// </summary>
 		public static void UnMuteAll()
         {
-			RdmRequest deviceInfoRequest = new RdmRequest {
+			RdmRequest request = new RdmRequest {
 				DestinationUid = BROADCAST_UID,
 				SourceUid = sourceUid,
 				TransactionNumber = transactionNumber++,
@@ -102,7 +102,7 @@ namespace RdmLib
 				ParameterId = E120.DISC_UN_MUTE
 			};
 			
-			byte[] bytes = deviceInfoRequest.ToByteStream();
+			byte[] bytes = request.ToByteStream();
 			
 			// A break followed by a mark-after-break must come before every frame. The device
 			// treats the next byte as a start code only after a break.
@@ -127,8 +127,8 @@ namespace RdmLib
 			currentUid = new byte[6];
 			calculatedChecksum = 0;
 			
-			RdmRequest deviceInfoRequest = new RdmRequest {
-				DestinationUid = new byte[]{(byte)'L', (byte)'U', 0xFF, 0xFF, 0xFF, 0xFF},
+			RdmRequest request = new RdmRequest {
+				DestinationUid = BROADCAST_UID,
 				SourceUid = sourceUid,
 				TransactionNumber = transactionNumber++,
 				CommandClass = E120.DISCOVERY_COMMAND,
@@ -141,7 +141,7 @@ namespace RdmLib
 				IsDiscoveryMessage = true
 			};
 			
-			byte[] bytes = deviceInfoRequest.ToByteStream();
+			byte[] bytes = request.ToByteStream();
 			
 			serialPort.BreakState = true;
 			System.Threading.Thread.Sleep(1);
@@ -196,8 +196,8 @@ namespace RdmLib
 					ushort encodedChecksum = 0;
 					// The checksum's two bytes are each encoded as a pair the same way, high byte
 					// first.
-					encodedChecksum = (ushort)((ushort)((bytes[offset + 12] & bytes[offset + 12 + 1]) << 8) |
-									   (ushort)(bytes[offset + 12 + 2] & bytes[offset + 12 + 3]));
+					encodedChecksum = (ushort)(((bytes[offset + 12] & bytes[offset + 12 + 1]) << 8) |
+									   (bytes[offset + 12 + 2] & bytes[offset + 12 + 3]));
 					if (encodedChecksum == calculatedChecksum)
 						return true;
 				}
@@ -212,7 +212,7 @@ namespace RdmLib
 		/// </summary>
 		public static MuteResponse MuteDevice()
         {
-			RdmRequest deviceInfoRequest = new RdmRequest {
+			RdmRequest request = new RdmRequest {
 				DestinationUid = currentUid,
 				SourceUid = sourceUid,
 				TransactionNumber = transactionNumber++,
@@ -221,7 +221,7 @@ namespace RdmLib
 			};
 			
 			
-			byte[] bytes = deviceInfoRequest.ToByteStream();
+			byte[] bytes = request.ToByteStream();
 			
 			serialPort.BreakState = true;
 			System.Threading.Thread.Sleep(1);
@@ -251,7 +251,7 @@ namespace RdmLib
 			int retries = 0;
 			
 			while (retVal != MuteResponse.MutedAsBootloader && retries < 3) {
-				RdmRequest deviceInfoRequest = new RdmRequest {
+				RdmRequest request = new RdmRequest {
 					DestinationUid = currentUid,
 					SourceUid = sourceUid,
 					TransactionNumber = transactionNumber++,
@@ -260,7 +260,7 @@ namespace RdmLib
 					ParameterData = new byte[]{1}
 				};
 				
-				byte[] bytes = deviceInfoRequest.ToByteStream();
+				byte[] bytes = request.ToByteStream();
 				
 				serialPort.BreakState = true;
 				System.Threading.Thread.Sleep(1);
@@ -316,8 +316,7 @@ namespace RdmLib
 		public static string GetCurrentUid()
 		{
 			// Returns 12 uppercase hex digits, e.g. bytes 4C 55 00 00 00 01 give "4C5500000001".
-			string stringUid = BitConverter.ToString(currentUid).Replace("-", string.Empty);
-			return stringUid;
+			return BitConverter.ToString(currentUid).Replace("-", string.Empty);
 		}
 
 		/// <summary>
@@ -327,7 +326,7 @@ namespace RdmLib
 		public static bool ExitBootloader()
 		{
 			MuteResponse retVal = MuteResponse.Error;
-			RdmRequest deviceInfoRequest = new RdmRequest {
+			RdmRequest request = new RdmRequest {
 				DestinationUid = currentUid,
 				SourceUid = sourceUid,
 				TransactionNumber = transactionNumber++,
@@ -336,7 +335,7 @@ namespace RdmLib
 				ParameterData = new byte[]{1}
 			};
 			
-			byte[] bytes = deviceInfoRequest.ToByteStream();
+			byte[] bytes = request.ToByteStream();
 			
 			serialPort.BreakState = true;
 			System.Threading.Thread.Sleep(1);
@@ -362,7 +361,7 @@ namespace RdmLib
             System.Array.Copy(bytes, 8, newBytes, 0, newBytes.Length);
             bytes = newBytes;
 
-            int counter = (int) Math.Ceiling((double) bytes.Length / (double) PACKET_LENGTH);
+            int counter = (int) Math.Ceiling((double) bytes.Length / PACKET_LENGTH);
 
             if(counter * PACKET_LENGTH != bytes.Length)  
             {
@@ -389,7 +388,7 @@ namespace RdmLib
         {
             byte[] uploadBytes = new byte[PACKET_LENGTH];
             System.Array.Copy(bytes, offset, uploadBytes, 0, PACKET_LENGTH);
-            RdmRequest deviceInfoRequest = new RdmRequest {
+            RdmRequest request = new RdmRequest {
 				DestinationUid = currentUid,
 				SourceUid = sourceUid,
 				TransactionNumber = transactionNumber++,
@@ -398,7 +397,7 @@ namespace RdmLib
 				ParameterData = uploadBytes
 			};
 			
-			byte[] responseBytes = deviceInfoRequest.ToByteStream();
+			byte[] responseBytes = request.ToByteStream();
 			
 			serialPort.BreakState = true;
 			System.Threading.Thread.Sleep(1);
@@ -436,7 +435,7 @@ namespace RdmLib
             byte retVal = E120.RESPONSE_TYPE_NACK_REASON;
 			int retries = 0;
             while (retVal != E120.RESPONSE_TYPE_ACK && retries < 4) {
-                RdmRequest deviceInfoRequest = new RdmRequest {
+                RdmRequest request = new RdmRequest {
                     DestinationUid = currentUid,
                     SourceUid = sourceUid,
                     TransactionNumber = transactionNumber++,
@@ -444,7 +443,7 @@ namespace RdmLib
                     ParameterId = E120.ERASE_FLASH
                 };
 
-                byte[] bytes = deviceInfoRequest.ToByteStream();
+                byte[] bytes = request.ToByteStream();
 
                 serialPort.BreakState = true;
                 System.Threading.Thread.Sleep(1);
@@ -471,7 +470,7 @@ namespace RdmLib
         /// </summary>
         public static RdmResponse Get(ushort parameterId)
         {
-            RdmRequest deviceInfoRequest = new RdmRequest {
+            RdmRequest request = new RdmRequest {
                 DestinationUid = currentUid,
                 SourceUid = sourceUid,
                 TransactionNumber = transactionNumber++,
@@ -480,7 +479,7 @@ namespace RdmLib
             };
 			
 			
-			byte[] bytes = deviceInfoRequest.ToByteStream();
+			byte[] bytes = request.ToByteStream();
 			
 			serialPort.BreakState = true;
 			System.Threading.Thread.Sleep(1);
@@ -520,7 +519,7 @@ namespace RdmLib
 
         public static bool Set(ushort parameterId, byte[] parameterData)
         {
-            RdmRequest deviceInfoRequest = new RdmRequest {
+            RdmRequest request = new RdmRequest {
                 DestinationUid = currentUid,
                 SourceUid = sourceUid,
                 TransactionNumber = transactionNumber++,
@@ -530,7 +529,7 @@ namespace RdmLib
             };
 			
 			
-			byte[] bytes = deviceInfoRequest.ToByteStream();
+			byte[] bytes = request.ToByteStream();
 			
 			serialPort.BreakState = true;
 			System.Threading.Thread.Sleep(1);

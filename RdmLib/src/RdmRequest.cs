@@ -17,7 +17,7 @@ namespace RdmLib
         /// 24 is the frame length up to and including the PDL byte, without the 2 checksum bytes.
         /// It grows with the parameter data.
         /// </summary>
-        private byte messageLength = (24);
+        private byte messageLength = 24;
 
         private byte[] destinationUid;
 

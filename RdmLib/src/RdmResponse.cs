@@ -147,9 +147,9 @@ namespace RdmLib
                 responseType = stream[index++];
                 messageCount = stream[index++];
 
-                subDevice = (ushort)((ushort)(stream[index++] << 8) | stream[index++]);
+                subDevice = (ushort)((stream[index++] << 8) | stream[index++]);
                 commandClass = stream[index++];
-                parameterId = (ushort)((ushort)(stream[index++] << 8) | stream[index++]);
+                parameterId = (ushort)((stream[index++] << 8) | stream[index++]);
                 parameterDataLength = stream[index++];
 
                 // Rejects a PDL larger than the bytes received, so the copy below stays in bounds.
