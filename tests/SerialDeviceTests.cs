@@ -99,10 +99,12 @@ namespace Impostor.Tests
             StandIns.Signal(devices.NovaRx, "CONT");
             // The next search starts a second after the list changed.
             System.Threading.Thread.Sleep(2000);
-            User.ChooseFirmware(program, "CRMXchip DMX (", StandIns.Firmware("chip.cci", "cci --version 1.0.2.7"));
+            User.ChooseFirmware(program, "CRMXchip DMX (", StandIns.Firmware("chip.cci", "cci --version 1.0.2.8"));
             Assert.True(program.Window.BeginInvoke(new Action(() => { })).AsyncWaitHandle.WaitOne(60000),
                 "The window stopped answering.");
-            User.WaitForStatus(program, "Update complete.", 120);
+            // The chip's new version ends the update; the status may still say the last update's
+            // "Update complete.", and a test that starts before this update ends would start a second.
+            User.Device(program, "CRMXchip DMX (1.0.2.8)");
             User.Device(program, novaRx);
         }
 
