@@ -36,104 +36,38 @@ namespace Impostor
 
         private void PopulateDictionary()
         {
-            // 0x10000101 == Nova TX
             serialProducts.Add(0x10000101, "Nova TX");
-
-            // 0x10000102 == Nova RX
             serialProducts.Add(0x10000102, "Nova RX");
-
-            // 0x10000111 == OEM TX
             serialProducts.Add(0x10000111, "OEM TX");
-
-            // 0x10000112 == OEM RX
             serialProducts.Add(0x10000112, "OEM RX");
-
-            // 0x10000113 == OEM RX
             serialProducts.Add(0x10000113, "OEM RX");
-
-            // 0x10000202 == Nova RX RDM
             serialProducts.Add(0x10000202, "Nova RX RDM");
-
-            // 0x10000212 == OEM RX RDM
             serialProducts.Add(0x10000212, "OEM RX RDM");
-
-            // 0x10000302 == Outdoor RX
             serialProducts.Add(0x10000302, "Outdoor RX");
-
-            // 0x10000303 == Slim RX
             serialProducts.Add(0x10000303, "Slim RX");
-
-            // 0x10000306 == OEM DMX FX
             serialProducts.Add(0x10000306, "OEM DMX FX");
-
-            // 0x10000307 == OEM RDM FX
             serialProducts.Add(0x10000307, "OEM RDM FX");
-
-            // 0x1000030A == OEM DMX FX
             serialProducts.Add(0x1000030A, "OEM DMX FX");
-
-            // 0x325421F1 == CRMXchip DMX
             serialProducts.Add(0x325421F1, "CRMXchip DMX");
-
-            // 0x335421F1 == CRMXchip DMX
             serialProducts.Add(0x335421F1, "CRMXchip DMX");
-
-            // 0x010020F1 == TiMo RX RDM
             serialProducts.Add(0x010020F1, "TiMo RX RDM");
-
-            // 0x020020F1 == TiMo FX RDM
             serialProducts.Add(0x020020F1, "TiMo FX RDM");
-
-            // 0x000040F1 == TimoTwo FX RDM
             serialProducts.Add(0x000040F1, "TimoTwo FX RDM");
-
-            // 0x000050F1 == MoonLite
             serialProducts.Add(0x000050F1, "MoonLite");
-
-            // 0x020120F1 == Pluggy RX
             serialProducts.Add(0x020120F1, "Pluggy RX");
-
-            // 0x010120F1 == Pluggy FX
             serialProducts.Add(0x010120F1, "Pluggy FX");
-
-            // 0x000032F1 == OEM RX RDM rev B
             serialProducts.Add(0x000032F1, "OEM RX RDM rev B");
-
-            // 0x010032F1 == OEM RX rev B
             serialProducts.Add(0x010032F1, "OEM RX rev B");
-
-            // 0x020032F1 == OEM TX rev B
             serialProducts.Add(0x020032F1, "OEM TX rev B");
-
-            // 0x030032F1 == OEM DMX FX rev B
             serialProducts.Add(0x030032F1, "OEM DMX FX rev B");
-
-            // 0x000031F1 == Nova RX RDM rev B
             serialProducts.Add(0x000031F1, "Nova RX RDM rev B");
-
-            // 0x010031F1 == Slim RX rev B
             serialProducts.Add(0x010031F1, "Slim RX rev B");
-
-            // 0x020031F1 == Outdoor RX rev B
             serialProducts.Add(0x020031F1, "Outdoor RX rev B");
-
-            // 0x030031F1 == Nova TX rev B
             serialProducts.Add(0x030031F1, "Nova TX rev B");
-
-            // 0x040031F1 == Nova RX rev B
             serialProducts.Add(0x040031F1, "Nova RX rev B");
-
-            // 0x000030F1 == Nova USB TX
             serialProducts.Add(0x000030F1, "Nova USB TX");
-
-            
-            // 0x00001234 == DALI  Interface
             serialProducts.Add(0x00001234, "DALI Interface");
-            
-            // 0x00001235 == DALI  Interface
             serialProducts.Add(0x00001235, "DALI Interface");
-
-            // 0x00001337 == OEM Proxy
             serialProducts.Add(0x00001337, "OEM Proxy");
 
             crmxChipProducts.Add(0x325421F1);
